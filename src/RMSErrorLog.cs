@@ -4,14 +4,14 @@ using System.IO;
 
 namespace RMSComp
 {
-    internal class RMSErrorLog
+    internal class ErrorLog
     {
         private static string FolderPath;
         private static StreamWriter sw;
 
         #region "Constructor"
 
-        static RMSErrorLog()
+        static ErrorLog()
         {
             //Writing the Error File.
             try
@@ -21,9 +21,9 @@ namespace RMSComp
                 {
                     Directory.CreateDirectory(FolderPath);
                 }
-                if (!FolderPath.EndsWith("\\"))
+                if (!FolderPath.EndsWith(Path.DirectorySeparatorChar))
                 {
-                    FolderPath = FolderPath + "\\";
+                    FolderPath = FolderPath + Path.DirectorySeparatorChar;
                 }
             }
             catch

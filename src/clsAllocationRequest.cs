@@ -221,7 +221,7 @@ namespace RMSComp
                 // The body is built before the queue path is resolved. A version or field problem
                 // therefore stops the call before any queue work happens.
                 byte[] Data = GenerateBytes(strManagerVersion);
-                ConfigParams  objConfig= CommonMethods.SetUserInfo(strDealerId, strGroupId, bXPlazaEnabled);
+                UserInfo  objConfig= CommonMethods.SetUserInfo(strDealerId, strGroupId, bXPlazaEnabled);
                 string strMSMQPath = objConfig.PGMsmqpath;
 
                 // The message format is taken from the numeric value 1 of

@@ -290,7 +290,7 @@ namespace RMSComp
                 {
                     strQuery = "Exec stp_PGGetAvailableBalance " + iProductCode + ",'" + EscapeSql(strUserId) + "', 'S'";
                 }
-                dtbl = DF.ExecuteTable(strQuery, ref intRetVal, ref strErrMsg, 0);
+                dtbl = DF.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
                 DF.CloseConnection();
                 if (intRetVal == 0)
                 {
@@ -332,7 +332,7 @@ namespace RMSComp
                     strQuery = "Exec stp_PGGetAvailableBalance " + iProductCode + ", '" + EscapeSql(strUserId) + "', ";
                     strQuery = strQuery + "'S', '" + EscapeSql(strGroupId) + "'";
                 }
-                dtbl = DF.ExecuteTable(strQuery, ref intRetVal, ref strErrMsg, 0);
+                dtbl = DF.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
                 DF.CloseConnection();
                 if (intRetVal == 0)
                 {
@@ -370,7 +370,7 @@ namespace RMSComp
 
                     System.Threading.Thread.Sleep(500);
                     sQry = "Exec stp_GetPGTransactionId  '" + EscapeSql(sTranReqID.Trim()) + "' ";
-                    Object value = DF.ExecuteScalar(sQry, ref iErrID, ref sErrMsg);
+                    Object value = DF.ExecuteScalar(sQry, out iErrID, out sErrMsg);
                     DF.CloseConnection();
                     ErrorLog.WriteLog("ProcessSendData.aspx", "Page_Load", "Step 19 - Check Transaction Error - " + sErrMsg);
                     if (iErrID == 0)
@@ -402,7 +402,7 @@ namespace RMSComp
                         sQry = "Exec stp_InsertPGOMSError '" + EscapeSql(sTranReqID.Trim()) + "' ";
 
                         DataFetcher DF1 = new DataFetcher(strPGConnection);
-                        DF1.ExecuteQuery(sQry, ref iErrorID, ref strMsg);
+                        DF1.ExecuteQuery(sQry, out iErrorID, out strMsg);
                         DF1.CloseConnection();
                     }
                 }
@@ -443,7 +443,7 @@ namespace RMSComp
                 }
                 try
                 {
-                    dtbl = objData.ExecuteTable(strQuery, ref intRetVal, ref strErrMsg, 0);
+                    dtbl = objData.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
                     if (intRetVal != 0)
                     {
                         ErrorLog.WriteLog("clsPGFundAllocation.cs", "PGPrioritySettings", strErrMsg);
@@ -482,7 +482,7 @@ namespace RMSComp
 
                 try
                 {
-                    dtbl = objData.ExecuteTable(strQuery, ref intRetVal, ref strErrMsg, 0);
+                    dtbl = objData.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
                     if (intRetVal != 0)
                     {
                         ErrorLog.WriteLog("clsPGFundAllocation.cs", "PGPrioritySettings", strErrMsg);
@@ -516,7 +516,7 @@ namespace RMSComp
                 DataFetcher DFGetManagerName = new DataFetcher(strPGConnection);
                 DataTable dtbl = new DataTable();
                 strQuery = "Exec stp_GetManagerStatus '" + EscapeSql(strManagerIp) + "'";
-                dtbl = DFGetManagerName.ExecuteTable(strQuery, ref intRetVal, ref strErrMsg, 0);
+                dtbl = DFGetManagerName.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
                 DFGetManagerName.CloseConnection();
                 if (intRetVal == 0)
                 {
@@ -550,7 +550,7 @@ namespace RMSComp
                 object value = "";
                 try
                 {
-                    value = DFGetRefNo.ExecuteScalar(strQuery, ref intRetVal, ref strErrMsg);
+                    value = DFGetRefNo.ExecuteScalar(strQuery, out intRetVal, out strErrMsg);
                     if (intRetVal != 0)
                     {
                         ErrorLog.WriteLog("clsPGFundAllocation.cs", "UniqueRefrenceNo", strErrMsg);
