@@ -13,10 +13,16 @@ namespace RMSComp.Tests
     {
         public MessageTests()
         {
+            ClearQueue();
+        }
+
+        internal static void ClearQueue()
+        {
             if (Directory.Exists("queue"))
             {
                 Directory.Delete("queue", true);
             }
+            Directory.CreateDirectory("queue");
         }
 
         internal static byte[][] QueuedMessages()

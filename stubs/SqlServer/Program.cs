@@ -174,7 +174,15 @@ namespace SqlServerStandIn
             {
                 strLoginDatabase = Encoding.Unicode.GetString(bPayload, intOffset, intLength * 2);
             }
-            UseDatabase(strLoginDatabase);
+            try
+            {
+                UseDatabase(strLoginDatabase);
+            }
+            catch (NpgsqlException ex)
+            {
+                Error(w, ex.Message);
+                return;
+            }
 
             MemoryStream msAck = new MemoryStream();
             BinaryWriter a = new BinaryWriter(msAck);
