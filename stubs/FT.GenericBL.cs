@@ -10,13 +10,8 @@ namespace FT.GenericBL
 {
     public class UserInfo
     {
-        private string strUserId, strGroupId, strSingleInterfaceFlag;
-
         public UserInfo(string strUserId, string strGroupId, string strSingleInterfaceFlag, object objExtra)
         {
-            this.strUserId = strUserId;
-            this.strGroupId = strGroupId;
-            this.strSingleInterfaceFlag = strSingleInterfaceFlag;
         }
 
         /// <summary>Path of the manager's message queue that allocation requests go to.</summary>
