@@ -56,10 +56,9 @@ namespace GenericDBManipulation
             return Run(strQuery, out intRetVal, out strErrMsg, objCmd => objCmd.ExecuteScalar());
         }
 
-        public int ExecuteQuery(string strQuery, out int intRetVal, out string strErrMsg)
+        public void ExecuteQuery(string strQuery, out int intRetVal, out string strErrMsg)
         {
-            object objCount = Run(strQuery, out intRetVal, out strErrMsg, objCmd => objCmd.ExecuteNonQuery());
-            return objCount == null ? -1 : (int)objCount;
+            Run(strQuery, out intRetVal, out strErrMsg, objCmd => objCmd.ExecuteNonQuery());
         }
 
         public void CloseConnection()
