@@ -25,9 +25,9 @@ namespace RMSComp.Tests
             return (long)Db.Scalar(strDatabase, "SELECT count(*) FROM " + strTable + " WHERE sTxnRefNo = $1", strTxn);
         }
 
-        private string Allocations(string strDatabase)
+        private static string Allocations(string strDatabase, string strTxnRefNo)
         {
-            return (string)Db.Scalar(strDatabase, "SELECT string_agg(nProductCode || ':' || nAmount, ' ' ORDER BY nId) FROM PG_t_FundAllocationRequest WHERE sTxnRefNo = $1", strTxn);
+            return (string)Db.Scalar(strDatabase, "SELECT string_agg(nProductCode || ':' || nAmount, ' ' ORDER BY nId) FROM PG_t_FundAllocationRequest WHERE sTxnRefNo = $1", strTxnRefNo);
         }
 
         private double Balance(string strDatabase, int intProduct)
@@ -59,13 +59,13 @@ namespace RMSComp.Tests
             foreach (string strDatabase in new[] { "oms", "pg" })
             {
                 Assert.Equal(1, Count(strDatabase, "PG_t_FundWithdrawalRequest"));
-                Assert.Equal("8:300 7:-300", Allocations(strDatabase));
+                Assert.Equal("8:300 7:-300", Allocations(strDatabase, strTxn));
             }
             Assert.Empty(MessageTests.QueuedMessages());
 
             string strSameProductTxn = strTxn + "S";
             Assert.Equal("Y", new clsFundAllocation().FundAllocation(strSameProductTxn, strManager, Db.Odin, Db.PG, Db.WA, strUser, "G1", "7", "7", 3, "FA", false, false));
-            Assert.Equal("7:300", Db.Scalar("pg", "SELECT string_agg(nProductCode || ':' || nAmount, ' ') FROM PG_t_FundAllocationRequest WHERE sTxnRefNo = $1", strSameProductTxn));
+            Assert.Equal("7:300", Allocations("pg", strSameProductTxn));
         }
 
         [Fact]
