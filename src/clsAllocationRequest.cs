@@ -214,8 +214,8 @@ namespace RMSComp
         //----------------------------------------------------  SENDMESSAGE METHODS--------------------------
         public void SendDataToODINManager (string strManagerVersion)
         {
-            // Every exception is swallowed here, from encoding, configuration lookup or the queue
-            // write. The caller gets no sign that nothing was sent, and ErrMessage is not updated.
+            // An exception from encoding, configuration lookup or the queue write is logged and
+            // thrown on, so the caller knows that nothing was sent.
             try
             {
                 // The body is built before the queue path is resolved. A version or field problem
@@ -230,7 +230,11 @@ namespace RMSComp
                 objord.WriteMessage(Data);
 
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ErrorLog.WriteLog("RMSComp", "SendDataToODINManager", ConfigParams.EXCEPTION_STACKTRACE_STATUS, ex);
+                throw;
+            }
         }
     }
 }

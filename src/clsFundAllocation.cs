@@ -77,7 +77,7 @@ namespace RMSComp
                             sMappedPeriodictiyIds = sMappedPeriodictiyIds + dtPeriodictiy.Rows[i]["nPGPeriodicityId"] + ",";
                         }
                     }
-                    sMappedPeriodictiyIds = sMappedPeriodictiyIds.Remove(sMappedPeriodictiyIds.Length - 1);
+                    sMappedPeriodictiyIds = sMappedPeriodictiyIds.TrimEnd(',');
 
                     strQuery = "Exec stp_RMSBasedFundsViewForAll '" + EscapeSql(strUserId) + "', '" + EscapeSql(strGroupId) + "'";
 
@@ -488,6 +488,7 @@ namespace RMSComp
                         strQuery = " Exec stp_GetManagerDealerID '" + EscapeSql(strManagerIp) + "' ";
                         GenericDBManipulation.DataFetcher fetchWAMngNAme = new GenericDBManipulation.DataFetcher(strWAConnection);
                         string sMngDealerId = ((object)fetchWAMngNAme.ExecuteScalar(strQuery, out nRetVal, out srRetErr)).ToString();
+                        fetchWAMngNAme.CloseConnection();
                         int nFromProductCode = Convert.ToInt32(strFromProductCode);
                         int nToProductCode = Convert.ToInt32(strToProductCode);
                         string sMsgCode = string.Empty;
@@ -498,6 +499,11 @@ namespace RMSComp
                         fetcherPG = new GenericDBManipulation.DataFetcher(strPGConnection);
                         strQuery = " Exec stp_GetMappedPeriodicity '" + strFromProductCode + "',  '" + version + "'";
                         DataSet dsGetMapperdPeriodicity  = fetcherPG.ExecuteDataSet(strQuery, out nRetVal, out srRetErr);
+                        fetcherPG.CloseConnection();
+                        if (dsGetMapperdPeriodicity == null || dsGetMapperdPeriodicity.Tables[0].Rows.Count == 0)
+                        {
+                            throw new Exception("No periodicity is mapped to product " + strFromProductCode + ". " + srRetErr);
+                        }
 
                         if(dsGetMapperdPeriodicity != null)
                         {
@@ -594,10 +600,12 @@ namespace RMSComp
                 }
                 catch (Exception ex)
                 {
-                    if (bOdinUser) { sqlOdinTran.Rollback(); }
-                    sqlPGTran.Rollback();
+                    // Once committed, the request stays, and the caller learns the outcome from CheckResponse.
+                    bool bCommitted = sqlPGTran.Connection == null;
+                    if (bOdinUser && sqlOdinTran.Connection != null) { sqlOdinTran.Rollback(); }
+                    if (!bCommitted) { sqlPGTran.Rollback(); }
                     ErrorLog.WriteLog("RMSComp", "FundAllocation", ConfigParams.EXCEPTION_STACKTRACE_STATUS, ex);
-                    return "N";
+                    return bCommitted ? "Y" : "N";
                 }
                 finally
                 {
@@ -705,6 +713,7 @@ namespace RMSComp
                         strQuery = " Exec stp_GetManagerDealerID '" + EscapeSql(strManagerIp) + "' ";
                         GenericDBManipulation.DataFetcher fetchWAMngNAme = new GenericDBManipulation.DataFetcher(strWAConnection);
                         string sMngDealerId = ((object)fetchWAMngNAme.ExecuteScalar(strQuery, out nRetVal, out srRetErr)).ToString();
+                        fetchWAMngNAme.CloseConnection();
                         int nFromProductCode = Convert.ToInt32(strFromProductCode);
                         int nToProductCode = Convert.ToInt32(strToProductCode);
                         double dblManagerAmount = (-1) * dblAmount;
@@ -716,6 +725,11 @@ namespace RMSComp
                         fetcherPG = new GenericDBManipulation.DataFetcher(strPGConnection);
                         strQuery = " Exec stp_GetMappedPeriodicity '" + strFromProductCode + "',  '" + version + "'";
                         DataSet dsGetMapperdPeriodicity = fetcherPG.ExecuteDataSet(strQuery, out nRetVal, out srRetErr);
+                        fetcherPG.CloseConnection();
+                        if (dsGetMapperdPeriodicity == null || dsGetMapperdPeriodicity.Tables[0].Rows.Count == 0)
+                        {
+                            throw new Exception("No periodicity is mapped to product " + strFromProductCode + ". " + srRetErr);
+                        }
 
                         if (dsGetMapperdPeriodicity != null)
                         {
@@ -808,10 +822,12 @@ namespace RMSComp
                 }
                 catch (Exception ex)
                 {
-                    if (bOdinUser) { sqlOdinTran.Rollback(); }
-                    sqlPGTran.Rollback();
+                    // Once committed, the request stays, and the caller learns the outcome from CheckResponse.
+                    bool bCommitted = sqlPGTran.Connection == null;
+                    if (bOdinUser && sqlOdinTran.Connection != null) { sqlOdinTran.Rollback(); }
+                    if (!bCommitted) { sqlPGTran.Rollback(); }
                     ErrorLog.WriteLog("RMSComp", "FundAllocation", ConfigParams.EXCEPTION_STACKTRACE_STATUS, ex);
-                    return "N";
+                    return bCommitted ? "Y" : "N";
                 }
                 finally
                 {

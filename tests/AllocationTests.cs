@@ -30,6 +30,12 @@ namespace RMSComp.Tests
             return (string)Db.Scalar(strDatabase, "SELECT string_agg(nProductCode || ':' || nAmount, ' ' ORDER BY nId) FROM PG_t_FundAllocationRequest WHERE sTxnRefNo = $1", strTxnRefNo);
         }
 
+        /// <summary>A pool of one connection: a connection left open makes the next call wait for it and fail.</summary>
+        private static string OneConnection(string strConnection)
+        {
+            return strConnection + ";Max Pool Size=1;Connect Timeout=2";
+        }
+
         private double Balance(string strDatabase, int intProduct)
         {
             return (double)Db.Scalar(strDatabase, "SELECT nAmount FROM PG_t_ProductBalance WHERE sUserId = $1 AND nProductCode = $2", strUser, intProduct);
@@ -38,7 +44,7 @@ namespace RMSComp.Tests
         [Fact]
         public void FundAllocationSendsOneMessagePerMappedPeriodicity()
         {
-            Assert.Equal("Y", new clsFundAllocation().FundAllocation(strTxn, strManager, Db.Odin, Db.PG, Db.WA, strUser, "G1", "1", "2", 12.5, "FA", false, false));
+            Assert.Equal("Y", new clsFundAllocation().FundAllocation(strTxn, strManager, Db.Odin, OneConnection(Db.PG), OneConnection(Db.WA), strUser, "G1", "1", "2", 12.5, "FA", false, false));
 
             Assert.Equal(1250.0, Db.Scalar("pg", "SELECT nAmount FROM PG_t_FundWithdrawalRequest WHERE sTxnRefNo = $1", strTxn));
             Assert.Equal(0, Count("oms", "PG_t_FundWithdrawalRequest"));
@@ -49,6 +55,7 @@ namespace RMSComp.Tests
                 Assert.Equal(1250, BitConverter.ToDouble(bMessage, 174));
                 Assert.Equal("D9_" + strTxn, Encoding.ASCII.GetString(bMessage, 148, 3 + strTxn.Length));
             });
+            Assert.Equal("Y", new clsFundAllocation().FundAllocation(strTxn + "2", strManager, Db.Odin, OneConnection(Db.PG), OneConnection(Db.WA), strUser, "G1", "1", "2", 1, "FA", false, false));
         }
 
         [Fact]
@@ -69,11 +76,23 @@ namespace RMSComp.Tests
         }
 
         [Fact]
-        public void FundAllocationWritesNothingWhenItFails()
+        public void FundAllocationsWriteNothingWhenTheManagerOrThePeriodicityIsUnknown()
         {
             Assert.Equal("N", new clsFundAllocation().FundAllocation(strTxn, Db.NewId("M"), Db.Odin, Db.PG, Db.WA, strUser, "G1", "1", "2", 3, "FA", true, false));
+            Assert.Equal("N", new clsFundAllocation().FundAllocation(strTxn, strManager, Db.Odin, Db.PG, Db.WA, strUser, "G1", "3", "2", 3, "FA", true, false));
+            Assert.Equal("N", new clsFundAllocation().AutoFundAllocation(strTxn, strManager, Db.Odin, Db.PG, Db.WA, strUser, "G1", "3", "1", 3, "AA", true, false));
 
             Assert.Equal(0, Count("oms", "PG_t_FundWithdrawalRequest") + Count("pg", "PG_t_FundWithdrawalRequest"));
+            Assert.Empty(MessageTests.QueuedMessages());
+        }
+
+        [Fact]
+        public void FundAllocationThatCannotSendKeepsTheRequestItCommitted()
+        {
+            Assert.Equal("Y", new clsFundAllocation().FundAllocation(strTxn, strManager, Db.Odin, Db.PG, Db.WA, strUser, null, "1", "2", 3, "FA", true, false));
+
+            Assert.Equal(1, Count("oms", "PG_t_FundWithdrawalRequest"));
+            Assert.Equal(1, Count("pg", "PG_t_FundWithdrawalRequest"));
             Assert.Empty(MessageTests.QueuedMessages());
         }
 
@@ -100,12 +119,13 @@ namespace RMSComp.Tests
         [Fact]
         public void AutoFundAllocationSendsTheNegatedAmountToTheManager()
         {
-            Assert.Equal("Y", new clsFundAllocation().AutoFundAllocation(strTxn, strManager, Db.Odin, Db.PG, Db.WA, strUser, "G1", "2", "1", 4, "AA", false, false));
+            Assert.Equal("Y", new clsFundAllocation().AutoFundAllocation(strTxn, strManager, Db.Odin, OneConnection(Db.PG), OneConnection(Db.WA), strUser, "G1", "2", "1", 4, "AA", false, false));
 
             Assert.Equal("10.0.0.5", Db.Scalar("pg", "SELECT sManagerVersion FROM PG_t_FundWithdrawalRequest WHERE sTxnRefNo = $1", strTxn));
             byte[] bMessage = Assert.Single(MessageTests.QueuedMessages());
             Assert.Equal(3, BitConverter.ToInt64(bMessage, 114));
             Assert.Equal(-400, BitConverter.ToDouble(bMessage, 174));
+            Assert.Equal("Y", new clsFundAllocation().AutoFundAllocation(strTxn + "2", strManager, Db.Odin, OneConnection(Db.PG), OneConnection(Db.WA), strUser, "G1", "2", "1", 1, "AA", false, false));
         }
 
         [Fact]

@@ -91,6 +91,10 @@ namespace RMSComp.Tests
             Assert.Single(QueuedMessages());
             string strLog = File.ReadAllText(strLogFile);
             Assert.Contains("Page Name: clsPGFundAllocation.cs  MethodName:  SendDataToOMS  Error Message: System.ArgumentNullException", strLog);
+
+            Assert.Throws<ArgumentNullException>(() => new clsAllocationRequest { ManagerId = "manager-1" }.SendDataToODINManager("10.0.0.6"));
+            Assert.Single(QueuedMessages());
+            Assert.Contains("MethodName:  SendDataToODINManager  Error Message: System.ArgumentNullException", File.ReadAllText(strLogFile));
         }
     }
 }
