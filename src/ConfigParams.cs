@@ -57,7 +57,7 @@ namespace RMSComp
                 else {
                     _LEGACY_LOGGING = true;
                     try {
-                        _ERRORLOG_PATH = ConfigurationManager.AppSettings["CONST_STR_INETNETLOG"]; }
+                        _ERRORLOG_PATH = ConfigurationManager.AppSettings["CONST_STR_INETNETLOG"] ?? ConfigurationManager.AppSettings["CONST_STR_LOG"]; }
                     catch { _ERRORLOG_PATH = ConfigurationManager.AppSettings["CONST_STR_LOG"]; }
                 }
                 return _ERRORLOG_PATH;

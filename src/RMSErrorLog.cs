@@ -8,6 +8,7 @@ namespace RMSComp
     {
         private static string FolderPath;
         private static StreamWriter sw;
+        private static readonly object oLogLock = new object();
 
         #region "Constructor"
 
@@ -51,10 +52,13 @@ namespace RMSComp
             {
                 if (ConfigParams.LEGACY_LOGGING)
                 {
-                    sw = new StreamWriter(FolderPath + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".txt", true);
-                    sw.WriteLine(DateTime.Now.Hour.ToString("00") + ":" + DateTime.Now.Minute.ToString("00") + ":" + DateTime.Now.Second.ToString("00") + " :   Page Name: " + strPageName + "  MethodName:  " + strFunctionName + "  Error Message: " + ex.ToString());    
-                    sw.WriteLine(new String('*', 80));
-                    sw.Close();
+                    lock (oLogLock)
+                    {
+                        sw = new StreamWriter(FolderPath + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".txt", true);
+                        sw.WriteLine(DateTime.Now.Hour.ToString("00") + ":" + DateTime.Now.Minute.ToString("00") + ":" + DateTime.Now.Second.ToString("00") + " :   Page Name: " + strPageName + "  MethodName:  " + strFunctionName + "  Error Message: " + ex.ToString());    
+                        sw.WriteLine(new String('*', 80));
+                        sw.Close();
+                    }
                 }
                 else
                 {
@@ -81,10 +85,13 @@ namespace RMSComp
             {
                 if (ConfigParams.LEGACY_LOGGING)
                 {
-                    sw = new StreamWriter(FolderPath + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".txt", true);
-                    sw.WriteLine(DateTime.Now.Hour.ToString("00") + ":" + DateTime.Now.Minute.ToString("00") + ":" + DateTime.Now.Second.ToString("00") + " :   Page Name: " + strPageName + "  MethodName:  " + strFunctionName + "  Error Message: " + strErrorMessage);
-                    sw.WriteLine(new String('*', 80));
-                    sw.Close();
+                    lock (oLogLock)
+                    {
+                        sw = new StreamWriter(FolderPath + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".txt", true);
+                        sw.WriteLine(DateTime.Now.Hour.ToString("00") + ":" + DateTime.Now.Minute.ToString("00") + ":" + DateTime.Now.Second.ToString("00") + " :   Page Name: " + strPageName + "  MethodName:  " + strFunctionName + "  Error Message: " + strErrorMessage);
+                        sw.WriteLine(new String('*', 80));
+                        sw.Close();
+                    }
                 }
                 else
                 {
