@@ -62,7 +62,7 @@ namespace RMSComp
          System.TimeSpan diff = DateTime.Now.Subtract(new DateTime(1980, 1, 1));
         long intLastUpdated = (long)diff.TotalSeconds;
 
-        byte[] intClientIdBytes=null;
+        byte[] bLastUpdatedBytes=null;
         byte[] bOdinIPBytes = null;
         byte[] bMsgCodeBytes = null;
         byte[] bMsgBody = null;
@@ -81,7 +81,7 @@ namespace RMSComp
         if (strManagerVersion == "9.1.0.5")
         {
             bOdinIPBytes = System.Text.Encoding.ASCII.GetBytes(strManagerId);
-            intClientIdBytes = System.BitConverter.GetBytes(Convert.ToInt64(intLastUpdated.ToString()));
+            bLastUpdatedBytes = System.BitConverter.GetBytes(intLastUpdated);
             bMsgCodeBytes = System.BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
             bDealerBytes = System.Text.Encoding.ASCII.GetBytes(strDealerId);
             bGroupBytes = System.Text.Encoding.ASCII.GetBytes(strGroupId);
@@ -92,7 +92,7 @@ namespace RMSComp
             bClientRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(strClientRmsNo);
             bGWRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(strGWRmsNo);
             bAmount = System.BitConverter.GetBytes(dblAmount);
-            bUtilizedamount = System.BitConverter.GetBytes(Convert.ToDouble(dblUtilizedAmount));
+            bUtilizedamount = System.BitConverter.GetBytes(dblUtilizedAmount);
             bErMSG = System.Text.Encoding.ASCII.GetBytes(strErrMessage);
 
             // Slot widths: manager id 50 at 0, dealer id 16 at 74, group 16 at 90, dealer code 6
@@ -100,7 +100,7 @@ namespace RMSComp
             // doubles at 166 and 174. That leaves 439 - 182 = 257 bytes for the error text.
             bMsgBody = new byte[439];
             System.Buffer.BlockCopy(bOdinIPBytes, 0, bMsgBody, 0, bOdinIPBytes.Length);
-            System.Buffer.BlockCopy(intClientIdBytes, 0, bMsgBody, 50, intClientIdBytes.Length);
+            System.Buffer.BlockCopy(bLastUpdatedBytes, 0, bMsgBody, 50, bLastUpdatedBytes.Length);
             System.Buffer.BlockCopy(bMsgCodeBytes, 0, bMsgBody, 57, bMsgCodeBytes.Length);
             System.Buffer.BlockCopy(bDealerBytes, 0, bMsgBody, 74, bDealerBytes.Length);
             System.Buffer.BlockCopy(bGroupBytes, 0, bMsgBody, 90, bGroupBytes.Length);
@@ -118,7 +118,7 @@ namespace RMSComp
             if (strManagerVersion == "9.1.0.5++" || strManagerVersion == "10.0.0.2")
             {
                 bOdinIPBytes = System.Text.Encoding.ASCII.GetBytes(ManagerId);
-                intClientIdBytes = System.BitConverter.GetBytes(Convert.ToInt64(intLastUpdated.ToString()));
+                bLastUpdatedBytes = System.BitConverter.GetBytes(intLastUpdated);
                 bMsgCodeBytes = System.BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
                 bDealerBytes = System.Text.Encoding.ASCII.GetBytes(DealerId);
                 bGroupBytes = System.Text.Encoding.ASCII.GetBytes(GroupId);
@@ -127,12 +127,12 @@ namespace RMSComp
                 bClientRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(ClientRmsNo);
                 bGWRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(GWRmsNo);
                 bAmount = System.BitConverter.GetBytes(Amount);
-                bUtilizedamount = System.BitConverter.GetBytes(Convert.ToDouble(UtilizedAmount));
+                bUtilizedamount = System.BitConverter.GetBytes(UtilizedAmount);
                 bErMSG = System.Text.Encoding.ASCII.GetBytes(strErrMessage);
 
                 bMsgBody = new byte[443];
                 System.Buffer.BlockCopy(bOdinIPBytes, 0, bMsgBody, 0, bOdinIPBytes.Length);
-                System.Buffer.BlockCopy(intClientIdBytes, 0, bMsgBody, 50, intClientIdBytes.Length);
+                System.Buffer.BlockCopy(bLastUpdatedBytes, 0, bMsgBody, 50, bLastUpdatedBytes.Length);
                 System.Buffer.BlockCopy(bMsgCodeBytes, 0, bMsgBody, 57, bMsgCodeBytes.Length);
                 System.Buffer.BlockCopy(bDealerBytes, 0, bMsgBody, 76, bDealerBytes.Length);
                 System.Buffer.BlockCopy(bGroupBytes, 0, bMsgBody, 92, bGroupBytes.Length);
@@ -147,25 +147,25 @@ namespace RMSComp
             else if (GenericConfigManager.MANAGER_VERSION_10XPLUS_LIST.ContainsKey(strManagerVersion))
             {
                 bOdinIPBytes = System.Text.Encoding.ASCII.GetBytes(ManagerId);
-                intClientIdBytes = System.BitConverter.GetBytes(Convert.ToInt64(intLastUpdated.ToString()));
+                bLastUpdatedBytes = System.BitConverter.GetBytes(intLastUpdated);
                 bMsgCodeBytes = System.BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
                 bDealerBytes = System.Text.Encoding.ASCII.GetBytes(DealerId);
                 bGroupBytes = System.Text.Encoding.ASCII.GetBytes(GroupId);
                 bDealerCode = System.Text.Encoding.ASCII.GetBytes(DealerCode);
                 // Periodicity takes a full 8 bytes here. The client RMS number therefore starts at
                 // 122 instead of 118, and the body grows to 447.
-                bPeriodicity = System.BitConverter.GetBytes(Convert.ToInt64(Periodicity));
+                bPeriodicity = System.BitConverter.GetBytes(Periodicity);
                 bClientRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(ClientRmsNo);
                 bGWRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(GWRmsNo);
                 bAmount = System.BitConverter.GetBytes(Amount);
-                bUtilizedamount = System.BitConverter.GetBytes(Convert.ToDouble(UtilizedAmount));
+                bUtilizedamount = System.BitConverter.GetBytes(UtilizedAmount);
                 bErMSG = System.Text.Encoding.ASCII.GetBytes(strErrMessage);
 
                 // 447 - 190 = 257 bytes remain for the error text, the same as in the other
                 // layouts.
                 bMsgBody = new byte[447];
                 System.Buffer.BlockCopy(bOdinIPBytes, 0, bMsgBody, 0, bOdinIPBytes.Length);
-                System.Buffer.BlockCopy(intClientIdBytes, 0, bMsgBody, 50, intClientIdBytes.Length);
+                System.Buffer.BlockCopy(bLastUpdatedBytes, 0, bMsgBody, 50, bLastUpdatedBytes.Length);
                 System.Buffer.BlockCopy(bMsgCodeBytes, 0, bMsgBody, 57, bMsgCodeBytes.Length);
                 System.Buffer.BlockCopy(bDealerBytes, 0, bMsgBody, 76, bDealerBytes.Length);
                 System.Buffer.BlockCopy(bGroupBytes, 0, bMsgBody, 92, bGroupBytes.Length);
@@ -180,7 +180,7 @@ namespace RMSComp
             else
             {
                 bOdinIPBytes = System.Text.Encoding.ASCII.GetBytes(strManagerId);
-                intClientIdBytes = System.BitConverter.GetBytes(Convert.ToInt64(intLastUpdated.ToString()));
+                bLastUpdatedBytes = System.BitConverter.GetBytes(intLastUpdated);
                 bMsgCodeBytes = System.BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
                 bDealerBytes = System.Text.Encoding.ASCII.GetBytes(strDealerId);
                 bGroupBytes = System.Text.Encoding.ASCII.GetBytes(strGroupId);
@@ -189,14 +189,14 @@ namespace RMSComp
                 bClientRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(strClientRmsNo);
                 bGWRmsNoBytes = System.Text.Encoding.ASCII.GetBytes(strGWRmsNo);
                 bAmount = System.BitConverter.GetBytes(dblAmount);
-                bUtilizedamount = System.BitConverter.GetBytes(Convert.ToDouble(dblUtilizedAmount));
+                bUtilizedamount = System.BitConverter.GetBytes(dblUtilizedAmount);
                 bErMSG = System.Text.Encoding.ASCII.GetBytes(strErrMessage);
 
                 // The 4-byte periodicity at 112 pushes the client RMS number to 116, giving 441 -
                 // 184 = 257 bytes for the error text.
                 bMsgBody = new byte[441];
                 System.Buffer.BlockCopy(bOdinIPBytes, 0, bMsgBody, 0, bOdinIPBytes.Length); 
-                System.Buffer.BlockCopy(intClientIdBytes, 0, bMsgBody, 50, intClientIdBytes.Length);
+                System.Buffer.BlockCopy(bLastUpdatedBytes, 0, bMsgBody, 50, bLastUpdatedBytes.Length);
                 System.Buffer.BlockCopy(bMsgCodeBytes, 0, bMsgBody, 57, bMsgCodeBytes.Length);
                 System.Buffer.BlockCopy(bDealerBytes, 0, bMsgBody, 74, bDealerBytes.Length);
                 System.Buffer.BlockCopy(bGroupBytes, 0, bMsgBody, 90, bGroupBytes.Length);
@@ -221,13 +221,11 @@ namespace RMSComp
                 // The body is built before the queue path is resolved. A version or field problem
                 // therefore stops the call before any queue work happens.
                 byte[] Data = GenerateBytes(strManagerVersion);
-                UserInfo  objConfig= CommonMethods.SetUserInfo(strDealerId, strGroupId, bXPlazaEnabled);
-                string strMSMQPath = objConfig.PGMsmqpath;
+                UserInfo  objUserInfo= CommonMethods.SetUserInfo(strDealerId, strGroupId, bXPlazaEnabled);
+                string strMSMQPath = objUserInfo.PGMsmqpath;
 
-                // The message format is taken from the numeric value 1 of
-                // MSMQHandler.MessageFormat.
-                OrdrEQueuewriter objord = new OrdrEQueuewriter(strMSMQPath, (MSMQHandler.MessageFormat)1, 0);
-                objord.WriteMessage(Data);
+                OrdrEQueuewriter objOrdrEQueuewriter = new OrdrEQueuewriter(strMSMQPath, MessageFormat.BYTEARRAY, 0);
+                objOrdrEQueuewriter.WriteMessage(Data);
 
             }
             catch (Exception ex)
