@@ -108,42 +108,42 @@ namespace RMSComp
             Int64 seconds = (Int64)ts.TotalSeconds;
 
             byte[] managerIdBytes = Encoding.ASCII.GetBytes(strManagerId);
-            byte[] timebytes = BitConverter.GetBytes(Convert.ToInt64(seconds.ToString())); // 8 bytes
-            byte[] ordernobytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
-            byte[] pbytes64 = Encoding.ASCII.GetBytes(strDealerId); // DLR_ID_SIZE = 16
-            byte[] pbytes65 = Encoding.ASCII.GetBytes(strGroupId); // REQ_GROUP_ID = 16
+            byte[] timebytes = BitConverter.GetBytes(seconds); // 8 bytes
+            byte[] msgCodeBytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
+            byte[] dealerIdBytes = Encoding.ASCII.GetBytes(strDealerId); // DLR_ID_SIZE = 16
+            byte[] groupIdBytes = Encoding.ASCII.GetBytes(strGroupId); // REQ_GROUP_ID = 16
             byte[] pbytesdlrcode = Encoding.ASCII.GetBytes(strDealercode);
             byte[] AmountBytes = BitConverter.GetBytes(dblAmount);
-            byte[] UtilizedAmountBytes = BitConverter.GetBytes(Convert.ToDouble(dblUtilizedAmount));
+            byte[] UtilizedAmountBytes = BitConverter.GetBytes(dblUtilizedAmount);
             byte[] messagebytes = Encoding.ASCII.GetBytes(strErrMessage);
             string strVersion = GetManagerVersion(strManagerId);
 
             if (strVersion == "9.1.0.5")
             {
                 managerIdBytes = Encoding.ASCII.GetBytes(ManagerId);
-                timebytes = BitConverter.GetBytes(Convert.ToInt64(seconds.ToString())); // Conversion
-                ordernobytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
-                pbytes64 = Encoding.ASCII.GetBytes(DealerId);
-                pbytes65 = Encoding.ASCII.GetBytes(GroupId);
+                timebytes = BitConverter.GetBytes(seconds);
+                msgCodeBytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
+                dealerIdBytes = Encoding.ASCII.GetBytes(DealerId);
+                groupIdBytes = Encoding.ASCII.GetBytes(GroupId);
                 pbytesdlrcode = Encoding.ASCII.GetBytes(DealerCode);
-                byte[] PeriodicityBytes99 = BitConverter.GetBytes(Convert.ToInt16(Periodicity));
-                byte[] ClientRmsNoBytes100 = Encoding.ASCII.GetBytes(ClientRmsNo);
-                byte[] GWRmsNobytes100 = Encoding.ASCII.GetBytes(GWRmsNo);
+                byte[] periodicityBytes = BitConverter.GetBytes(Convert.ToInt16(Periodicity));
+                byte[] clientRmsNoBytes = Encoding.ASCII.GetBytes(ClientRmsNo);
+                byte[] gwRmsNoBytes = Encoding.ASCII.GetBytes(GWRmsNo);
                 AmountBytes = BitConverter.GetBytes(Amount);
-                UtilizedAmountBytes = BitConverter.GetBytes(Convert.ToDouble(UtilizedAmount));
+                UtilizedAmountBytes = BitConverter.GetBytes(UtilizedAmount);
                 messagebytes = Encoding.ASCII.GetBytes(strErrMessage);
 
                 Buffer = new byte[439];
 
                 Array.Copy(managerIdBytes, 0, Buffer, 0, managerIdBytes.Length);
                 Array.Copy(timebytes, 0, Buffer, 50, timebytes.Length);
-                Array.Copy(ordernobytes, 0, Buffer, 57, ordernobytes.Length);
-                Array.Copy(pbytes64, 0, Buffer, 74, pbytes64.Length);
-                Array.Copy(pbytes65, 0, Buffer, 90, pbytes65.Length);
+                Array.Copy(msgCodeBytes, 0, Buffer, 57, msgCodeBytes.Length);
+                Array.Copy(dealerIdBytes, 0, Buffer, 74, dealerIdBytes.Length);
+                Array.Copy(groupIdBytes, 0, Buffer, 90, groupIdBytes.Length);
                 Array.Copy(pbytesdlrcode, 0, Buffer, 106, pbytesdlrcode.Length);
-                Array.Copy(PeriodicityBytes99, 0, Buffer, 112, PeriodicityBytes99.Length);
-                Array.Copy(ClientRmsNoBytes100, 0, Buffer, 114, ClientRmsNoBytes100.Length);
-                Array.Copy(GWRmsNobytes100, 0, Buffer, 140, GWRmsNobytes100.Length);
+                Array.Copy(periodicityBytes, 0, Buffer, 112, periodicityBytes.Length);
+                Array.Copy(clientRmsNoBytes, 0, Buffer, 114, clientRmsNoBytes.Length);
+                Array.Copy(gwRmsNoBytes, 0, Buffer, 140, gwRmsNoBytes.Length);
                 Array.Copy(AmountBytes, 0, Buffer, 166, AmountBytes.Length);
                 Array.Copy(UtilizedAmountBytes, 0, Buffer, 174, UtilizedAmountBytes.Length);
                 Array.Copy(messagebytes, 0, Buffer, 182, messagebytes.Length);
@@ -152,29 +152,29 @@ namespace RMSComp
             else if (strVersion == "9.1.0.5++" || strVersion == "10.0.0.2")
             {
                 managerIdBytes = Encoding.ASCII.GetBytes(ManagerId);
-                timebytes = BitConverter.GetBytes(Convert.ToInt64(seconds.ToString())); // Conversion
-                ordernobytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
-                pbytes64 = Encoding.ASCII.GetBytes(DealerId);
-                pbytes65 = Encoding.ASCII.GetBytes(GroupId);
+                timebytes = BitConverter.GetBytes(seconds);
+                msgCodeBytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
+                dealerIdBytes = Encoding.ASCII.GetBytes(DealerId);
+                groupIdBytes = Encoding.ASCII.GetBytes(GroupId);
                 pbytesdlrcode = Encoding.ASCII.GetBytes(DealerCode);
-                byte[] PeriodicityBytes99 = BitConverter.GetBytes(Convert.ToInt32(Periodicity));
-                byte[] ClientRmsNoBytes100 = Encoding.ASCII.GetBytes(ClientRmsNo);
-                byte[] GWRmsNobytes100 = Encoding.ASCII.GetBytes(GWRmsNo);
+                byte[] periodicityBytes = BitConverter.GetBytes(Convert.ToInt32(Periodicity));
+                byte[] clientRmsNoBytes = Encoding.ASCII.GetBytes(ClientRmsNo);
+                byte[] gwRmsNoBytes = Encoding.ASCII.GetBytes(GWRmsNo);
                 AmountBytes = BitConverter.GetBytes(Amount);
-                UtilizedAmountBytes = BitConverter.GetBytes(Convert.ToDouble(UtilizedAmount));
+                UtilizedAmountBytes = BitConverter.GetBytes(UtilizedAmount);
                 messagebytes = Encoding.ASCII.GetBytes(strErrMessage);
 
                 Buffer = new byte[443];
 
                 Array.Copy(managerIdBytes, 0, Buffer, 0, managerIdBytes.Length);
                 Array.Copy(timebytes, 0, Buffer, 50, timebytes.Length);
-                Array.Copy(ordernobytes, 0, Buffer, 57, ordernobytes.Length);
-                Array.Copy(pbytes64, 0, Buffer, 76, pbytes64.Length);
-                Array.Copy(pbytes65, 0, Buffer, 92, pbytes65.Length);
+                Array.Copy(msgCodeBytes, 0, Buffer, 57, msgCodeBytes.Length);
+                Array.Copy(dealerIdBytes, 0, Buffer, 76, dealerIdBytes.Length);
+                Array.Copy(groupIdBytes, 0, Buffer, 92, groupIdBytes.Length);
                 Array.Copy(pbytesdlrcode, 0, Buffer, 108, pbytesdlrcode.Length);
-                Array.Copy(PeriodicityBytes99, 0, Buffer, 114, PeriodicityBytes99.Length);
-                Array.Copy(ClientRmsNoBytes100, 0, Buffer, 118, ClientRmsNoBytes100.Length);
-                Array.Copy(GWRmsNobytes100, 0, Buffer, 144, GWRmsNobytes100.Length);
+                Array.Copy(periodicityBytes, 0, Buffer, 114, periodicityBytes.Length);
+                Array.Copy(clientRmsNoBytes, 0, Buffer, 118, clientRmsNoBytes.Length);
+                Array.Copy(gwRmsNoBytes, 0, Buffer, 144, gwRmsNoBytes.Length);
                 Array.Copy(AmountBytes, 0, Buffer, 170, AmountBytes.Length);
                 Array.Copy(UtilizedAmountBytes, 0, Buffer, 178, UtilizedAmountBytes.Length);
                 Array.Copy(messagebytes, 0, Buffer, 186, messagebytes.Length);
@@ -182,29 +182,29 @@ namespace RMSComp
             else if (GenericConfigManager.MANAGER_VERSION_10XPLUS_LIST.ContainsKey(strVersion))
             {
                 managerIdBytes = Encoding.ASCII.GetBytes(ManagerId);
-                timebytes = BitConverter.GetBytes(Convert.ToInt64(seconds.ToString())); // Conversion
-                ordernobytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
-                pbytes64 = Encoding.ASCII.GetBytes(DealerId);
-                pbytes65 = Encoding.ASCII.GetBytes(GroupId);
+                timebytes = BitConverter.GetBytes(seconds);
+                msgCodeBytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
+                dealerIdBytes = Encoding.ASCII.GetBytes(DealerId);
+                groupIdBytes = Encoding.ASCII.GetBytes(GroupId);
                 pbytesdlrcode = Encoding.ASCII.GetBytes(DealerCode);
-                byte[] PeriodicityBytes99 = BitConverter.GetBytes(Convert.ToInt64(Periodicity));
-                byte[] ClientRmsNoBytes100 = Encoding.ASCII.GetBytes(ClientRmsNo);
-                byte[] GWRmsNobytes100 = Encoding.ASCII.GetBytes(GWRmsNo);
+                byte[] periodicityBytes = BitConverter.GetBytes(Periodicity);
+                byte[] clientRmsNoBytes = Encoding.ASCII.GetBytes(ClientRmsNo);
+                byte[] gwRmsNoBytes = Encoding.ASCII.GetBytes(GWRmsNo);
                 AmountBytes = BitConverter.GetBytes(Amount);
-                UtilizedAmountBytes = BitConverter.GetBytes(Convert.ToDouble(UtilizedAmount));
+                UtilizedAmountBytes = BitConverter.GetBytes(UtilizedAmount);
                 messagebytes = Encoding.ASCII.GetBytes(strErrMessage);
 
                 Buffer = new byte[447];
 
                 Array.Copy(managerIdBytes, 0, Buffer, 0, managerIdBytes.Length);
                 Array.Copy(timebytes, 0, Buffer, 50, timebytes.Length);
-                Array.Copy(ordernobytes, 0, Buffer, 57, ordernobytes.Length);
-                Array.Copy(pbytes64, 0, Buffer, 76, pbytes64.Length);
-                Array.Copy(pbytes65, 0, Buffer, 92, pbytes65.Length);
+                Array.Copy(msgCodeBytes, 0, Buffer, 57, msgCodeBytes.Length);
+                Array.Copy(dealerIdBytes, 0, Buffer, 76, dealerIdBytes.Length);
+                Array.Copy(groupIdBytes, 0, Buffer, 92, groupIdBytes.Length);
                 Array.Copy(pbytesdlrcode, 0, Buffer, 108, pbytesdlrcode.Length);
-                Array.Copy(PeriodicityBytes99, 0, Buffer, 114, PeriodicityBytes99.Length);
-                Array.Copy(ClientRmsNoBytes100, 0, Buffer, 122, ClientRmsNoBytes100.Length);
-                Array.Copy(GWRmsNobytes100, 0, Buffer, 148, GWRmsNobytes100.Length);
+                Array.Copy(periodicityBytes, 0, Buffer, 114, periodicityBytes.Length);
+                Array.Copy(clientRmsNoBytes, 0, Buffer, 122, clientRmsNoBytes.Length);
+                Array.Copy(gwRmsNoBytes, 0, Buffer, 148, gwRmsNoBytes.Length);
                 Array.Copy(AmountBytes, 0, Buffer, 174, AmountBytes.Length);
                 Array.Copy(UtilizedAmountBytes, 0, Buffer, 182, UtilizedAmountBytes.Length);
                 Array.Copy(messagebytes, 0, Buffer, 190, messagebytes.Length);
@@ -212,29 +212,29 @@ namespace RMSComp
             else
             {
                 managerIdBytes = Encoding.ASCII.GetBytes(ManagerId);
-                timebytes = BitConverter.GetBytes(Convert.ToInt64(seconds.ToString())); // Conversion
-                ordernobytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
-                pbytes64 = Encoding.ASCII.GetBytes(DealerId);
-                pbytes65 = Encoding.ASCII.GetBytes(GroupId);
+                timebytes = BitConverter.GetBytes(seconds);
+                msgCodeBytes = BitConverter.GetBytes(Convert.ToInt32(strAllocationMssgCode));
+                dealerIdBytes = Encoding.ASCII.GetBytes(DealerId);
+                groupIdBytes = Encoding.ASCII.GetBytes(GroupId);
                 pbytesdlrcode = Encoding.ASCII.GetBytes(DealerCode);
-                byte[] PeriodicityBytes99 = BitConverter.GetBytes(Convert.ToInt32(Periodicity));
-                byte[] ClientRmsNoBytes100 = Encoding.ASCII.GetBytes(ClientRmsNo);
-                byte[] GWRmsNobytes100 = Encoding.ASCII.GetBytes(GWRmsNo);
+                byte[] periodicityBytes = BitConverter.GetBytes(Convert.ToInt32(Periodicity));
+                byte[] clientRmsNoBytes = Encoding.ASCII.GetBytes(ClientRmsNo);
+                byte[] gwRmsNoBytes = Encoding.ASCII.GetBytes(GWRmsNo);
                 AmountBytes = BitConverter.GetBytes(Amount);
-                UtilizedAmountBytes = BitConverter.GetBytes(Convert.ToDouble(UtilizedAmount));
+                UtilizedAmountBytes = BitConverter.GetBytes(UtilizedAmount);
                 messagebytes = Encoding.ASCII.GetBytes(strErrMessage);
 
                 Buffer = new byte[441];
 
                 Array.Copy(managerIdBytes, 0, Buffer, 0, managerIdBytes.Length);
                 Array.Copy(timebytes, 0, Buffer, 50, timebytes.Length);
-                Array.Copy(ordernobytes, 0, Buffer, 57, ordernobytes.Length);
-                Array.Copy(pbytes64, 0, Buffer, 74, pbytes64.Length);
-                Array.Copy(pbytes65, 0, Buffer, 90, pbytes65.Length);
+                Array.Copy(msgCodeBytes, 0, Buffer, 57, msgCodeBytes.Length);
+                Array.Copy(dealerIdBytes, 0, Buffer, 74, dealerIdBytes.Length);
+                Array.Copy(groupIdBytes, 0, Buffer, 90, groupIdBytes.Length);
                 Array.Copy(pbytesdlrcode, 0, Buffer, 106, pbytesdlrcode.Length);
-                Array.Copy(PeriodicityBytes99, 0, Buffer, 112, PeriodicityBytes99.Length);
-                Array.Copy(ClientRmsNoBytes100, 0, Buffer, 116, ClientRmsNoBytes100.Length);
-                Array.Copy(GWRmsNobytes100, 0, Buffer, 142, GWRmsNobytes100.Length);
+                Array.Copy(periodicityBytes, 0, Buffer, 112, periodicityBytes.Length);
+                Array.Copy(clientRmsNoBytes, 0, Buffer, 116, clientRmsNoBytes.Length);
+                Array.Copy(gwRmsNoBytes, 0, Buffer, 142, gwRmsNoBytes.Length);
                 Array.Copy(AmountBytes, 0, Buffer, 168, AmountBytes.Length);
                 Array.Copy(UtilizedAmountBytes, 0, Buffer, 176, UtilizedAmountBytes.Length);
                 Array.Copy(messagebytes, 0, Buffer, 184, messagebytes.Length);
@@ -360,7 +360,6 @@ namespace RMSComp
                 string strStatus = "";
                 int intLoopCntr = 0;
                 DataFetcher DF = new DataFetcher(strOdinConnection);
-                DataTable dtbl = new DataTable();
                 ErrorLog.WriteLog("ProcessSendData.aspx", "Page_Load", "Step 18 - Transaction ID - " + sTranReqID);
                 for (intLoopCntr = 0; intLoopCntr < intOdinLoops; intLoopCntr++)
                 {
@@ -513,11 +512,11 @@ namespace RMSComp
         {
             try
             {
-                DataFetcher DFGetManagerName = new DataFetcher(strPGConnection);
+                DataFetcher DFGetManagerStatus = new DataFetcher(strPGConnection);
                 DataTable dtbl = new DataTable();
                 strQuery = "Exec stp_GetManagerStatus '" + EscapeSql(strManagerIp) + "'";
-                dtbl = DFGetManagerName.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
-                DFGetManagerName.CloseConnection();
+                dtbl = DFGetManagerStatus.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
+                DFGetManagerStatus.CloseConnection();
                 if (intRetVal == 0)
                 {
                     return dtbl.Rows[0]["sStatus"].ToString();
@@ -542,7 +541,6 @@ namespace RMSComp
         /// <returns></returns>
         public string UniqueRefrenceNo(string strPGConnection)
         {
-            DataTable dtbl = new DataTable();
             try
             {
                 DataFetcher DFGetRefNo = new DataFetcher(strPGConnection);
