@@ -281,7 +281,6 @@ namespace RMSComp
 
         public string UniqueRefrenceNo(string strPGConnection)
         {
-            DataTable dtResult = new DataTable();
             try
             {
                 GenericDBManipulation.DataFetcher oPGDataFetcher = new GenericDBManipulation.DataFetcher(strPGConnection);
@@ -325,21 +324,16 @@ namespace RMSComp
             try
             {
                 GenericDBManipulation.DataFetcher oWaDataFetcher = new GenericDBManipulation.DataFetcher(strWAConnection);
-                GenericDBManipulation.DataFetcher oPGDataFetcher = new GenericDBManipulation.DataFetcher(strWAConnection);
                 strQuery = "Exec stp_GetUserDetails '" + EscapeSql(strUserId) + "'";
                 try
                 {
-                    dtResult = oPGDataFetcher.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
+                    dtResult = oWaDataFetcher.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
                 }
                 finally
                 {
                     if (oWaDataFetcher != null && oWaDataFetcher.IsConnected)
                     {
                         oWaDataFetcher.CloseConnection();
-                    }
-                    if (oPGDataFetcher != null && oPGDataFetcher.IsConnected)
-                    {
-                        oPGDataFetcher.CloseConnection();
                     }
                 }
                 return dtResult;
@@ -357,21 +351,16 @@ namespace RMSComp
             try
             {
                 GenericDBManipulation.DataFetcher oWaDataFetcher = new GenericDBManipulation.DataFetcher(strWAConnection);
-                GenericDBManipulation.DataFetcher oPGDataFetcher = new GenericDBManipulation.DataFetcher(strWAConnection);
                 strQuery = "Exec stp_GetUserDetails '" + EscapeSql(strUserId) + "', '" + EscapeSql(strGroupId) + "'";
                 try
                 {
-                    dtResult = oPGDataFetcher.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
+                    dtResult = oWaDataFetcher.ExecuteTable(strQuery, out intRetVal, out strErrMsg, 0);
                 }
                 finally
                 {
                     if (oWaDataFetcher != null && oWaDataFetcher.IsConnected)
                     {
                         oWaDataFetcher.CloseConnection();
-                    }
-                    if (oPGDataFetcher != null && oPGDataFetcher.IsConnected)
-                    {
-                        oPGDataFetcher.CloseConnection();
                     }
                 }
                 return dtResult;
@@ -426,8 +415,6 @@ namespace RMSComp
         /// <returns>Returns Fund Allocation failed or successful in sP</returns>
         public string FundAllocation(string strTxnRefNo, string strManagerIp, string strOdinConnection, string strPGConnection, string strWAConnection, string strUserId, string strGroupId, string strFromProductCode, string strToProductCode, double dblAmount, string strFlag, bool bOdinUser, bool bXPlazaEnabled)
         {
-            string strResult = string.Empty;
-
             try
             {
                 int nRetVal = 0;
@@ -486,12 +473,11 @@ namespace RMSComp
                     {
                         //Inserting funds to manager wallet
                         strQuery = " Exec stp_GetManagerDealerID '" + EscapeSql(strManagerIp) + "' ";
-                        GenericDBManipulation.DataFetcher fetchWAMngNAme = new GenericDBManipulation.DataFetcher(strWAConnection);
-                        string sMngDealerId = ((object)fetchWAMngNAme.ExecuteScalar(strQuery, out nRetVal, out srRetErr)).ToString();
-                        fetchWAMngNAme.CloseConnection();
+                        GenericDBManipulation.DataFetcher fetcherWA = new GenericDBManipulation.DataFetcher(strWAConnection);
+                        string sMngDealerId = fetcherWA.ExecuteScalar(strQuery, out nRetVal, out srRetErr).ToString();
+                        fetcherWA.CloseConnection();
                         int nFromProductCode = Convert.ToInt32(strFromProductCode);
                         int nToProductCode = Convert.ToInt32(strToProductCode);
-                        string sMsgCode = string.Empty;
 
                         //sign on to manager odinO and then send request to place in oms
                         GenericDBManipulation.DataFetcher fetcherPG;
@@ -513,7 +499,7 @@ namespace RMSComp
                                 OMSFundAllocation.DealerId = strUserId;
                                 OMSFundAllocation.GroupId = strGroupId;
                                 OMSFundAllocation.ClientRmsNo = strTxnRefNo.Trim();
-                                OMSFundAllocation.GWRmsNo = sMngDealerId + "_" + strTxnRefNo.ToString();
+                                OMSFundAllocation.GWRmsNo = sMngDealerId + "_" + strTxnRefNo;
                                 OMSFundAllocation.Amount = dblAmount;
                                 OMSFundAllocation.UtilizedAmount = 0.0;
                                 OMSFundAllocation.ManagerId = strManagerIp.Trim();
@@ -651,7 +637,6 @@ namespace RMSComp
         /// </summary>
         public string AutoFundAllocation(string strTxnRefNo, string strManagerIp, string strOdinConnection, string strPGConnection, string strWAConnection, string strUserId, string strGroupId, string strFromProductCode, string strToProductCode, double dblAmount, string strFlag, bool bOdinUser, bool bXPlazaEnabled)
         {
-            string strResult = string.Empty;
             try
             {
                 int nRetVal = 0;
@@ -711,13 +696,12 @@ namespace RMSComp
                     {
                         //Inserting funds to manager wallet
                         strQuery = " Exec stp_GetManagerDealerID '" + EscapeSql(strManagerIp) + "' ";
-                        GenericDBManipulation.DataFetcher fetchWAMngNAme = new GenericDBManipulation.DataFetcher(strWAConnection);
-                        string sMngDealerId = ((object)fetchWAMngNAme.ExecuteScalar(strQuery, out nRetVal, out srRetErr)).ToString();
-                        fetchWAMngNAme.CloseConnection();
+                        GenericDBManipulation.DataFetcher fetcherWA = new GenericDBManipulation.DataFetcher(strWAConnection);
+                        string sMngDealerId = fetcherWA.ExecuteScalar(strQuery, out nRetVal, out srRetErr).ToString();
+                        fetcherWA.CloseConnection();
                         int nFromProductCode = Convert.ToInt32(strFromProductCode);
                         int nToProductCode = Convert.ToInt32(strToProductCode);
                         double dblManagerAmount = (-1) * dblAmount;
-                        string sMsgCode = string.Empty;
 
                         //sign on to manager odinO and then send request to place in oms
                         GenericDBManipulation.DataFetcher fetcherPG;
@@ -875,11 +859,9 @@ namespace RMSComp
             try
             {
                 int nFALoops = Convert.ToInt32(ConfigParams.PG_FALOOPS_COUNTER.Trim());
-                string strPGErr = string.Empty;
                 string strResult = string.Empty;
                 int nLoops = 0;
                 GenericDBManipulation.DataFetcher fetcher = new GenericDBManipulation.DataFetcher(strOdinConnection);
-                DataTable dtResult = new DataTable();
 
                 for (; nLoops < nFALoops; nLoops++)
                 {
@@ -889,7 +871,7 @@ namespace RMSComp
 
                     System.Threading.Thread.Sleep(500);
                     strQuery = "Exec stp_GetPGTransactionId  '" + EscapeSql(sTranReqID.Trim()) + "' ";
-                    object oResult = (object)fetcher.ExecuteScalar(strQuery, out nRetVal, out srRetErr);
+                    object oResult = fetcher.ExecuteScalar(strQuery, out nRetVal, out srRetErr);
                     fetcher.CloseConnection();
                     if (nRetVal == 0)
                     {
